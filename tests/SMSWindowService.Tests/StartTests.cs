@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using netDumbster.smtp;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SMSWindowService.Tests
+{
+    public class TestService : SMSNewComp
+    {
+        public void RunOnStart() { OnStart(new string[0]); }
+        public void RunOnStop() { OnStop(); }
+    }
+
+    static class Log
+    {
+        const string Source = "SCCM Computer Collection Program";
+
+        public static void UseNewFolder()
+        {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+        }
+
+        public static string[] Entries()
+        {
+            return new EventLog(EventLog.LogNameFromSourceName(Source, ".")).Entries.Cast<EventLogEntry>()
+                .Where(e => e.Source == Source).Select(e => e.Message).ToArray();
+        }
+    }
+
+    public class StartTests : IDisposable
+    {
+        readonly SimpleSmtpServer mail = SimpleSmtpServer.Start(2525);
+
+        public StartTests() { Log.UseNewFolder(); }
+
+        public void Dispose() { mail.Dispose(); }
+
+        [Fact]
+        public void StartMailsToAndConfiguredCcLogsAndRunsTheTimer()
+        {
+            TestService service = new TestService();
+            service.RunOnStart();
+            service.RunOnStop();
+
+            SmtpMessage started = mail.ReceivedEmail.Single();
+            Assert.Equal("Service was Started", started.Subject);
+            Assert.Equal("admin@localhost", started.ToAddresses.Single().Address);
+            Assert.Equal("helpdesk@localhost", started.CcAddresses.Single().Address);
+            Assert.Equal(new[] { "Started", "SCCM Report Sent", "SCCM Collection monitor running" }, Log.Entries());
+        }
+    }
+}
