@@ -32,9 +32,10 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
 
     static class SiteDatabase
     {
+        // Without credentials the caller's own user name stands in for its Windows identity (Mono has no Kerberos here).
         internal static string ConnectionString(string server, string userName, string password)
         {
-            return "Server=" + server + (userName == null ? ";Integrated Security=true" : ";User ID=" + userName + ";Password=" + password);
+            return "Server=" + server + ";User ID=" + (userName ?? Environment.UserName) + ";Password=" + password;
         }
 
         internal static DataTable Query(string connectionString, string query)

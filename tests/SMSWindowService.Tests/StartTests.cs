@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Timers;
 using netDumbster.smtp;
 using Xunit;
 
@@ -13,6 +15,17 @@ namespace SMSWindowService.Tests
     {
         public void RunOnStart() { OnStart(new string[0]); }
         public void RunOnStop() { OnStop(); }
+        public void RunOnPause() { OnPause(); }
+        public void RunOnContinue() { OnContinue(); }
+
+        public Timer Timer { get { return (Timer)typeof(SMSNewComp).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); } }
+
+        // One tick of the half-hour check, past the minute gates.
+        public void Tick()
+        {
+            Timer.Interval = 1800000;
+            typeof(SMSNewComp).GetMethod("ServiceTimer_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { Timer, null });
+        }
     }
 
     static class Log
@@ -26,6 +39,8 @@ namespace SMSWindowService.Tests
 
         public static string[] Entries()
         {
+            if (!EventLog.SourceExists(Source))
+                return new string[0];
             return new EventLog(EventLog.LogNameFromSourceName(Source, ".")).Entries.Cast<EventLogEntry>()
                 .Where(e => e.Source == Source).Select(e => e.Message).ToArray();
         }
@@ -44,6 +59,7 @@ namespace SMSWindowService.Tests
         {
             TestService service = new TestService();
             service.RunOnStart();
+            Assert.True(service.Timer.Enabled);
             service.RunOnStop();
 
             SmtpMessage started = mail.ReceivedEmail.Single();
@@ -51,6 +67,20 @@ namespace SMSWindowService.Tests
             Assert.Equal("admin@localhost", started.ToAddresses.Single().Address);
             Assert.Equal("helpdesk@localhost", started.CcAddresses.Single().Address);
             Assert.Equal(new[] { "Started", "SCCM Report Sent", "SCCM Collection monitor running" }, Log.Entries());
+        }
+
+        [Fact]
+        public void PauseStopsTheTimerAndContinueStartsItAgain()
+        {
+            TestService service = new TestService();
+            service.RunOnStart();
+            Assert.True(service.Timer.Enabled);
+            service.RunOnPause();
+            Assert.False(service.Timer.Enabled);
+            service.RunOnContinue();
+            Assert.True(service.Timer.Enabled);
+            service.RunOnStop();
+            Assert.False(service.Timer.Enabled);
         }
     }
 }
