@@ -59,7 +59,6 @@ namespace SMSWindowService.Tests
         {
             TestService service = new TestService();
             service.RunOnStart();
-            Assert.True(service.Timer.Enabled);
             service.RunOnStop();
 
             SmtpMessage started = mail.ReceivedEmail.Single();
@@ -81,6 +80,17 @@ namespace SMSWindowService.Tests
             Assert.True(service.Timer.Enabled);
             service.RunOnStop();
             Assert.False(service.Timer.Enabled);
+        }
+
+        [Fact]
+        public void InstallutilInstallsAndUninstallsTheServiceExe()
+        {
+            foreach (string args in new[] { "", "/u " })
+            {
+                Process installutil = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + args + "SMSWindowService.exe")
+                    { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+                Assert.Contains(args == "" ? "OnAfterInstall" : "OnAfterUninstall", installutil.StandardOutput.ReadToEnd());
+            }
         }
     }
 }
