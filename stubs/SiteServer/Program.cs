@@ -1,6 +1,6 @@
 // Stand-in for the SQL Server that holds the SCCM site database: a small TDS server on localhost:1433 that runs
 // each query it is sent in the SQLite file named on its command line. It speaks just the TDS that Mono's SqlClient
-// uses: PRELOGIN without encryption, LOGIN7 (any login), SQL batches, and sp_executesql RPCs with NVARCHAR parameters.
+// uses: PRELOGIN without encryption, LOGIN7 (any login), SQL batches, and sp_executesql RPCs with NVARCHAR(4000) parameters.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -56,7 +56,7 @@ void Serve(TcpClient client)
                 Done(w, 0xFD, 0, 0);
             }
             else if (type == 0x01) // SQL batch
-                Execute(db, w, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), new List<(string, string)>(), false);
+                Execute(db, w, Encoding.Unicode.GetString(message[BitConverter.ToInt32(message)..]), new List<(string, string)>(), false);
             else if (type == 0x03) // RPC sp_executesql: @stmt, @params, then the named parameters
             {
                 int at = BitConverter.ToInt32(message);
@@ -67,25 +67,9 @@ void Serve(TcpClient client)
                 {
                     string name = Encoding.Unicode.GetString(message, at + 1, 2 * message[at]);
                     at += 1 + 2 * message[at] + 2; // name, status, NVARCHAR type
-                    bool plp = BitConverter.ToUInt16(message, at) == 0xFFFF;
-                    at += 7; // max length, collation
-                    string value = null;
-                    if (plp && BitConverter.ToUInt64(message, at) != ulong.MaxValue)
-                    {
-                        StringBuilder text = new StringBuilder();
-                        for (at += 8; BitConverter.ToInt32(message, at) > 0; at += 4 + BitConverter.ToInt32(message, at))
-                            text.Append(Encoding.Unicode.GetString(message, at + 4, BitConverter.ToInt32(message, at)));
-                        value = text.ToString();
-                        at += 4;
-                    }
-                    else if (plp)
-                        at += 8;
-                    else
-                    {
-                        int length = BitConverter.ToUInt16(message, at);
-                        value = length == 0xFFFF ? null : Encoding.Unicode.GetString(message, at + 2, length);
-                        at += 2 + (length == 0xFFFF ? 0 : length);
-                    }
+                    int length = BitConverter.ToUInt16(message, at + 7); // after max length and collation
+                    string value = length == 0xFFFF ? null : Encoding.Unicode.GetString(message, at + 9, length);
+                    at += 9 + (length == 0xFFFF ? 0 : length);
                     parameters.Add((name, value));
                 }
                 Execute(db, w, parameters[0].Item2, parameters.Skip(2).ToList(), true);
