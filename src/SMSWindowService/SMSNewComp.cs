@@ -150,6 +150,7 @@ namespace SMSWindowService
                         {
                             sEvent = SQLError.Message + SQLError.InnerException;
                             EventLog.WriteEntry(sSource, sEvent);
+                            continue;
                         }
                         CreateReport(dsAdvertisement, PreResourceIDS1[i].ToString(), "SCCM Removed Computer Report");
                     }
@@ -227,6 +228,10 @@ namespace SMSWindowService
             catch
             {
                 throw;
+            }
+            finally
+            {
+                con.Close();
             }
             return dsAdvertisement;
         }
@@ -380,6 +385,8 @@ namespace SMSWindowService
             {
                 sEvent = smEx.Message + smEx.InnerException;
                 EventLog.WriteEntry(sSource, sEvent);
+                Computers1 = CopyArrayList(PreComputers1);
+                ResourceIDS1 = CopyArrayList(PreResourceIDS1);
             }
         }
         bool ArrayEqual()

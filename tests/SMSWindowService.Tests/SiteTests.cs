@@ -95,8 +95,9 @@ namespace SMSWindowService.Tests
         public void RemovedComputerReportHasItsInventoryAndAdvertisementsByNameAndByStatus()
         {
             service.Tick();
-            site.Sql("DELETE FROM SMS_FullCollectionMembership WHERE Name = 'PC2'");
+            site.Sql("DELETE FROM SMS_FullCollectionMembership WHERE Name IN ('PC1', 'PC2')");
             service.Tick();
+            string[] reports = Mailed("SCCM Removed Computer Report");
 
             string[] expected =
             {
@@ -104,7 +105,31 @@ namespace SMSWindowService.Tests
                 "Sorted by Advertisement", "---------------", "Antivirus Update".PadRight(44) + "Succeeded", "Office Install".PadRight(44) + "Failed",
                 "Sorted by Status", "---------------", "Office Install".PadRight(44) + "Failed", "Antivirus Update".PadRight(44) + "Succeeded",
             };
-            Assert.Equal(expected, Lines(Mailed("SCCM Removed Computer Report").Single()).Take(expected.Length));
+            Assert.Equal(2, reports.Length);
+            Assert.Equal(expected, Lines(reports.Single(r => r.StartsWith("PC2"))).Take(expected.Length));
+        }
+
+        [Fact]
+        public void TickKeepsTheLastMembersAndSkipsTheReportWhenASiteQueryFails()
+        {
+            service.Tick();
+            mail.ClearReceivedEmail();
+            site.Sql("ALTER TABLE SMS_FullCollectionMembership RENAME TO Gone");
+            service.Tick();
+            site.Sql("ALTER TABLE Gone RENAME TO SMS_FullCollectionMembership");
+            Assert.Empty(mail.ReceivedEmail);
+            service.Tick();
+            Assert.Empty(mail.ReceivedEmail);
+
+            site.Sql("DELETE FROM SMS_FullCollectionMembership WHERE Name = 'PC2'; ALTER TABLE v_Package RENAME TO Gone");
+            Exception failure = Record.Exception(() => service.Tick());
+            site.Sql("ALTER TABLE Gone RENAME TO v_Package");
+            Assert.Null(failure);
+            Assert.Equal(new[] { "Recently added computers", "Recently removed computers", "PC2" }, Lines(Mailed("Added / Removed Computers").Single()).Take(3));
+            Assert.Empty(Mailed("SCCM Removed Computer Report"));
+            mail.ClearReceivedEmail();
+            service.Tick();
+            Assert.Empty(mail.ReceivedEmail);
         }
 
         [Fact]
