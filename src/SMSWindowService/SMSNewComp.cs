@@ -98,8 +98,7 @@ namespace SMSWindowService
                     timer.Interval = 60000;
             }
             ComputerinNewComputer();           
-            ArrayList Temp = new ArrayList();
-            Temp = CopyArrayList(Computers1);
+            ArrayList Temp = CopyArrayList(Computers1);
             if (!ArrayEqual())
             {                                
                 
@@ -288,7 +287,7 @@ namespace SMSWindowService
                 ObjectQuery query;
                 ManagementObjectSearcher search;
                 ManagementObjectCollection collection;
-                System.String sname = "";
+                string sname = "";
 
                 LastScanDate = "Last Software Inventory: ";
                 query = new ObjectQuery("select SMS_G_System_LastSoftwareScan.LastScanDate from SMS_R_System inner join SMS_G_System_LastSoftwareScan on SMS_G_System_LastSoftwareScan.ResourceID =" + ResourceID);
@@ -367,7 +366,6 @@ namespace SMSWindowService
                 PreComputers1 = CopyArrayList(Computers1);
             Computers1.Clear();
             ResourceIDS1.Clear();
-            int count = 0;
             try
             {
                 string query = "SELECT Name,ResourceID FROM SMS_FullCollectionMembership WHERE CollectionID = '" + ConfigurationManager.AppSettings.Get("CollectionID") + "'";
@@ -378,7 +376,6 @@ namespace SMSWindowService
                 {
                     Computers1.Add(result["Name"].StringValue);
                     ResourceIDS1.Add(result["ResourceID"].IntegerValue.ToString());
-                    count +=1;
                 }
             }
             catch (SmsException smEx)
