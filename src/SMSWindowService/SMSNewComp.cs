@@ -224,10 +224,6 @@ namespace SMSWindowService
                 adAdv.Fill(dsAdvertisement, "Advertisments");
 
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 con.Close();
